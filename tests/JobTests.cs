@@ -1,6 +1,13 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Unity.Netcode;
 using GameNetcodeStuff;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace OddCompany.Tests
@@ -48,6 +55,265 @@ namespace OddCompany.Tests
             Assert.False(Plugin.Instance.Hurt(me, 35, 0.3f, 2));
             me.KillPlayer(Vector3.zero);
             Assert.False(Plugin.Instance.Hurt(me, 35, 0.3f, 2));
+        }
+
+        [Fact]
+        public void SpawningFillsTheRoundOutsideAwayFromPlayersAndEndsWithIt()
+        {
+            var moon = World.Load("MaxCreatures = 3\nOutsideChance = 1\nPassengerChance = 1\n");
+            moon.Run(25f);
+            var creatures = Plugin.Instance.Creatures;
+            Assert.Equal(new[] { 5 }, creatures.Where(c => c.Kind == 5).Select(c => c.Kind));
+            Assert.Equal(5, creatures[0].Kind);
+            Assert.Equal(3, creatures.Count);
+            Assert.All(creatures, c => Assert.True(c.Outside && Vector3.Distance(c.Home, moon.Local.transform.position) >= 14f));
+            moon.Leave();
+            moon.Run(10.5f);
+            Assert.Empty(creatures);
+            moon.Round.shipHasLanded = true;
+            moon.Run(1f);
+            Assert.Equal(5, Assert.Single(creatures).Kind);
+        }
+
+        [Fact]
+        public void SyncMirrorsTheHostsStateAndDropsOldOrForeignPackets()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task<TcpClient> host = Task.Run(() =>
+            {
+                TcpClient socket = listener.AcceptTcpClient();
+                new BinaryWriter(socket.GetStream()).Write(1UL);
+                return socket;
+            });
+            var moon = World.Load(port: ((IPEndPoint)listener.LocalEndpoint).Port, address: "127.0.0.1");
+            var wire = new BinaryWriter(host.Result.GetStream());
+            moon.Run(0.1f);
+            var creatures = Plugin.Instance.Creatures;
+            Packet State(int serial, int version, params CreatureState[] monsters) => new Packet
+            {
+                op = 1, serial = serial, version = version, monsters = monsters,
+                curse = new CurseState { stage = serial == 9 ? 1 : 0, victim = 1 }, grab = new GrabState { stage = serial == 9 ? 2 : 0, victim = 1, session = 1 }
+            };
+            World.Send(wire, State(5, Balance.Protocol, new CreatureState { id = 7, kind = 2, position = new Vector3(30, 0, 30), outside = true, mood = 1 }));
+            Assert.True(moon.RunUntil(() => creatures.Count == 1));
+            Assert.Equal(1, creatures[0].Mood);
+            World.Send(wire, State(4, Balance.Protocol));
+            World.Send(wire, State(6, Balance.Protocol - 1));
+            World.Send(wire, State(9, Balance.Protocol, new CreatureState { id = 8, kind = 6, position = new Vector3(40, 0, 40) }));
+            Assert.True(moon.RunUntil(() => creatures.Count == 1 && creatures[0].Id == 8));
+            Assert.Equal(6, creatures[0].Kind);
+            Assert.True(Plugin.Instance.Curse.Marked);
+            Assert.True(Plugin.Instance.Grab.IsVictim(1));
+            host.Result.Close();
+            listener.Stop();
+        }
+
+        [Fact]
+        public void SignalsFromEachPlayerReachTheHost()
+        {
+            var moon = World.Load("[Spawning]\nMaxCreatures = 0\n", sellBodies: true, port: 0);
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 30));
+            me.isCrouching = true;
+            Creature passenger = moon.Add(5, new Vector3(40, 0, 45));
+            me.gameplayCamera.transform.rotation = Quaternion.LookRotation(passenger.transform.position + Vector3.up * 2.2f - me.gameplayCamera.transform.position);
+            moon.Run(0.3f);
+            Signal mine = Plugin.Instance.GetSignal(me);
+            Assert.True(mine.crouch && mine.sellBodies && !mine.sprint);
+            Assert.Equal(passenger.Id, mine.witness);
+            Assert.True(Vector3.Angle(me.gameplayCamera.transform.forward, mine.look) < 1f);
+            Assert.False(Plugin.Instance.GetSignal(moon.Players[1]).crouch);
+        }
+
+        [Fact]
+        public void SignalsFromAClientReachTheHost()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var moon = World.Load(port: port);
+            moon.Run(0.1f);
+            using var client = new TcpClient("127.0.0.1", port);
+            var stream = client.GetStream();
+            Assert.Equal(1UL, new BinaryReader(stream).ReadUInt64());
+            World.Send(new BinaryWriter(stream), new Packet { op = 0, version = Balance.Protocol, signal = new Signal { sprint = true, look = Vector3.right } });
+            Assert.True(moon.RunUntil(() => Plugin.Instance.GetSignal(moon.Players[1]).sprint));
+            Assert.Equal(Vector3.right, Plugin.Instance.GetSignal(moon.Players[1]).look);
+        }
+
+        [Fact]
+        public void PliggaWindsUpThenSweepsItsTongue()
+        {
+            var moon = World.Load();
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 47));
+            Creature pligga = moon.Add(0, new Vector3(40, 0, 40));
+            moon.Run(6.3f);
+            Assert.Equal(1, pligga.State().phase);
+            moon.Run(0.5f);
+            Assert.Equal(100, me.health);
+            moon.Run(1f);
+            Assert.Equal(65, me.health);
+            Assert.True(HUDManager.Instance.helmetGoop.activeSelf);
+        }
+
+        [Fact]
+        public void HushloomShrieksAtASprinterButNotAtACroucher()
+        {
+            var moon = World.Load();
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 48));
+            me.isSprinting = true;
+            moon.Add(1, new Vector3(40, 0, 40));
+            moon.Run(9.5f);
+            Assert.Equal(70, me.health);
+            me.isCrouching = true;
+            moon.Run(8f);
+            Assert.Equal(70, me.health);
+        }
+
+        [Fact]
+        public void BackstitchStitchesHurtWalkersButNotCrouchers()
+        {
+            var moon = World.Load();
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 52));
+            me.isCrouching = true;
+            Creature stitcher = moon.Add(2, new Vector3(40, 0, 40));
+            moon.Run(8f);
+            Vector3 stitch = stitcher.State().marks[0];
+            moon.Me(stitch);
+            moon.Run(1f);
+            Assert.Equal(100, me.health);
+            me.isCrouching = false;
+            moon.Run(0.5f);
+            Assert.Equal(78, me.health);
+            Assert.True(me.movementSpeed < 4f);
+        }
+
+        [Fact]
+        public void TollbudBitesTheRestlessAndPassesTheStill()
+        {
+            var moon = World.Load();
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 45));
+            moon.Add(3, new Vector3(40, 0, 40));
+            moon.Run(10f);
+            Assert.Equal(100, me.health);
+            for (int step = 0; step < 60; step++) { moon.Me(new Vector3(40 + step % 2, 0, 45)); moon.Run(.2f); }
+            Assert.Equal(60, me.health);
+        }
+
+        [Fact]
+        public void FoldbackFollowsTheTrailAndGivesUpWhenItBreaks()
+        {
+            var moon = World.Load();
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 50));
+            Creature foldback = moon.Add(4, new Vector3(40, 0, 40));
+            moon.Run(8f);
+            Assert.Equal(100, me.health);
+            Assert.True(moon.RunUntil(() => me.health < 100, 4f));
+            Assert.Equal(65, me.health);
+            moon.Me(new Vector3(60, 0, 70));
+            moon.Run(3f);
+            Vector3 stopped = foldback.transform.position;
+            moon.Run(4f);
+            Assert.Equal(0, foldback.State().phase);
+            Assert.True(Vector3.Distance(stopped, foldback.transform.position) < .01f);
+        }
+
+        [Fact]
+        public void PassengersMarkKillsAtTakeoffWithTheCurseEffects()
+        {
+            var moon = World.Load();
+            PlayerControllerB me = moon.Me(new Vector3(0, 0, 2));
+            var lamp = new GameObject("Ship lamp").AddComponent<Light>();
+            Creature passenger = moon.Add(5, new Vector3(0, 0, 18));
+            me.gameplayCamera.transform.rotation = Quaternion.LookRotation(passenger.transform.position + Vector3.up * 2.2f - me.gameplayCamera.transform.position);
+            moon.Run(1.5f);
+            Assert.True(Plugin.Instance.Curse.Marked);
+            moon.Leave();
+            moon.Run(1.5f);
+            Assert.Empty(Plugin.Instance.Creatures);
+            Assert.NotNull(me.activeAudioListener.GetComponent<AudioDistortionFilter>());
+            Assert.NotEqual(1f, lamp.intensity);
+            moon.Run(1.5f);
+            Assert.True(me.isPlayerDead);
+            Assert.Equal(3, Plugin.Instance.Curse.Snapshot().stage);
+        }
+
+        [Fact]
+        public void BlackoutGrabsAndSixSteadyBeatsFreeTheVictim()
+        {
+            var moon = World.Load();
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 44));
+            moon.Add(6, new Vector3(40, 0, 40));
+            Assert.True(moon.RunUntil(() => Plugin.Instance.Grab.Snapshot().stage == 2, 10f));
+            moon.Frame();
+            Assert.Contains("CONTROL YOUR HEARTBEAT", GUI.Shown);
+            Assert.True(me.disableMoveInput);
+            float start = Time.time;
+            for (int beat = 0; beat < 6; beat++)
+            {
+                while (Time.time < start + 2f + beat * .85f - .03f) moon.Frame();
+                InputState.Press("<Keyboard>/space");
+                moon.Frame();
+            }
+            moon.Run(0.5f);
+            Assert.Equal(3, Plugin.Instance.Grab.Snapshot().stage);
+            Assert.False(me.disableMoveInput);
+            Assert.Equal(100, me.health);
+        }
+
+        [Fact]
+        public void ShovelHitsStaggerThenKillAndDropASellableCorpse()
+        {
+            var moon = World.Load(sellBodies: true);
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 30));
+            Creature pligga = moon.Add(0, new Vector3(40, 0, 40));
+            moon.Run(0.3f);
+            IHittable target = pligga;
+            target.Hit(1, Vector3.forward, me, true, 1);
+            Assert.Equal(4, pligga.Mood);
+            for (int hit = 1; hit < 7; hit++) target.Hit(1, Vector3.forward, me, true, 1);
+            Assert.False(pligga.Dead);
+            target.Hit(1, Vector3.forward, me, true, 1);
+            Assert.True(pligga.Dead);
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<NetworkObject>(), body => body.IsSpawned && body.name == "Body level 2(Clone)");
+        }
+
+        [Fact]
+        public void PresentationShowsBodiesRingsScanNodesSoundsAndTheFirstSightingScare()
+        {
+            var moon = World.Load();
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 32));
+            Creature tollbud = moon.Add(3, new Vector3(40, 0, 40));
+            moon.Run(0.5f);
+            var scan = tollbud.GetComponentInChildren<ScanNodeProperties>();
+            Assert.Equal((Balance.Names[3], Balance.Advice[3]), (scan.headerText, scan.subText));
+            Assert.Equal(48, tollbud.GetComponentsInChildren<LineRenderer>().Single(l => l.name == "Warning ring").positionCount);
+            Assert.Contains(tollbud.GetComponentsInChildren<MeshRenderer>(), r => r.name == "Rusted timeclock" && r.enabled);
+            var sources = tollbud.GetComponentsInChildren<AudioSource>().ToDictionary(a => a.name);
+            Assert.Same(Plugin.Instance.Sounds[3, 0], sources["Encounter bed"].clip);
+            Assert.True(sources["Encounter bed"].isPlaying && sources["Encounter bed"].volume > 0f);
+            Assert.Same(Plugin.Instance.Sounds[3, 4], sources["First sighting"].clip);
+            Assert.Equal(Plugin.Instance.SightingVolume, sources["First sighting"].volume);
+        }
+
+        [Fact]
+        public void EncounterHintShowsEachKindsAdviceOncePerRound()
+        {
+            var moon = World.Load();
+            moon.Me(new Vector3(40, 0, 30));
+            var console = new StringWriter();
+            var before = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                moon.Add(3, new Vector3(40, 0, 40));
+                moon.Add(3, new Vector3(44, 0, 40));
+                moon.Run(0.5f);
+            }
+            finally { Console.SetOut(before); }
+            string tip = "[HUD tip] Tollbud: " + Balance.Advice[3];
+            Assert.Single(console.ToString().Split('\n'), line => line.Trim() == tip);
         }
     }
 }
