@@ -76,7 +76,7 @@ namespace OddCompany.Tests
         }
 
         [Fact]
-        public void SyncMirrorsTheHostsStateAndDropsOldOrForeignPackets()
+        public async Task SyncMirrorsTheHostsStateAndDropsOldOrForeignPackets()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -87,25 +87,34 @@ namespace OddCompany.Tests
                 return socket;
             });
             var moon = World.Load(port: ((IPEndPoint)listener.LocalEndpoint).Port, address: "127.0.0.1");
-            var wire = new BinaryWriter(host.Result.GetStream());
+            TcpClient socket = await host;
+            var wire = new BinaryWriter(socket.GetStream());
             moon.Run(0.1f);
             var creatures = Plugin.Instance.Creatures;
-            Packet State(int serial, int version, params CreatureState[] monsters) => new Packet
+            Packet State(int serial, int version, int stage, params CreatureState[] monsters) => new Packet
             {
                 op = 1, serial = serial, version = version, monsters = monsters,
-                curse = new CurseState { stage = serial == 9 ? 1 : 0, victim = 1 }, grab = new GrabState { stage = serial == 9 ? 2 : 0, victim = 1, session = 1 }
+                curse = new CurseState { stage = stage, victim = 1 }, grab = new GrabState { stage = stage, victim = 1, session = 1 }
             };
-            World.Send(wire, State(5, Balance.Protocol, new CreatureState { id = 7, kind = 2, position = new Vector3(30, 0, 30), outside = true, mood = 1 }));
+            CreatureState Stitcher(int mood) => new CreatureState { id = 7, kind = 2, position = new Vector3(30, 0, 30), outside = true, mood = mood };
+            World.Send(wire, State(5, Balance.Protocol, 0, Stitcher(1)));
             Assert.True(moon.RunUntil(() => creatures.Count == 1));
-            Assert.Equal(1, creatures[0].Mood);
-            World.Send(wire, State(4, Balance.Protocol));
-            World.Send(wire, State(6, Balance.Protocol - 1));
-            World.Send(wire, State(9, Balance.Protocol, new CreatureState { id = 8, kind = 6, position = new Vector3(40, 0, 40) }));
-            Assert.True(moon.RunUntil(() => creatures.Count == 1 && creatures[0].Id == 8));
-            Assert.Equal(6, creatures[0].Kind);
+            Creature first = creatures[0];
+            string log = World.Captured(() =>
+            {
+                World.Send(wire, State(4, Balance.Protocol, 0));
+                World.Send(wire, State(6, Balance.Protocol - 1, 0));
+                World.Send(wire, State(7, Balance.Protocol + 1, 0));
+                World.Send(wire, State(8, Balance.Protocol, 1, Stitcher(3)));
+                Assert.True(moon.RunUntil(() => first.Mood == 3));
+            });
+            Assert.Same(first, Assert.Single(creatures));
+            Assert.Single(log.Split('\n'), line => line.Contains("Dropped a packet of protocol"));
             Assert.True(Plugin.Instance.Curse.Marked);
             Assert.True(Plugin.Instance.Grab.IsVictim(1));
-            host.Result.Close();
+            World.Send(wire, State(9, Balance.Protocol, 0));
+            Assert.True(moon.RunUntil(() => creatures.Count == 0));
+            socket.Close();
             listener.Stop();
         }
 
@@ -263,6 +272,25 @@ namespace OddCompany.Tests
         }
 
         [Fact]
+        public void BlackoutLostHeartbeatLeavesAGentleVictimAt20AndTwoCrewHitsRescue()
+        {
+            var moon = World.Load("[Gameplay]\nGentle = true\n");
+            PlayerControllerB me = moon.Me(new Vector3(40, 0, 44));
+            Creature blackout = moon.Add(6, new Vector3(40, 0, 40));
+            Assert.True(moon.RunUntil(() => Plugin.Instance.Grab.Snapshot().stage == 2, 10f));
+            moon.Run(4.5f);
+            Assert.Equal(4, Plugin.Instance.Grab.Snapshot().stage);
+            Assert.Equal(20, me.health);
+            Assert.False(me.isPlayerDead);
+            Assert.True(Plugin.Instance.Grab.Begin(blackout.Id, me));
+            IHittable target = blackout;
+            target.Hit(1, Vector3.forward, moon.Players[1], true, 1);
+            Assert.True(Plugin.Instance.Grab.Active);
+            target.Hit(1, Vector3.forward, moon.Players[1], true, 1);
+            Assert.Equal(3, Plugin.Instance.Grab.Snapshot().stage);
+        }
+
+        [Fact]
         public void ShovelHitsStaggerThenKillAndDropASellableCorpse()
         {
             var moon = World.Load(sellBodies: true);
@@ -302,18 +330,13 @@ namespace OddCompany.Tests
         {
             var moon = World.Load();
             moon.Me(new Vector3(40, 0, 30));
-            var console = new StringWriter();
-            var before = Console.Out;
-            Console.SetOut(console);
-            try
+            string log = World.Captured(() =>
             {
                 moon.Add(3, new Vector3(40, 0, 40));
                 moon.Add(3, new Vector3(44, 0, 40));
                 moon.Run(0.5f);
-            }
-            finally { Console.SetOut(before); }
-            string tip = "[HUD tip] Tollbud: " + Balance.Advice[3];
-            Assert.Single(console.ToString().Split('\n'), line => line.Trim() == tip);
+            });
+            Assert.Single(log.Split('\n'), line => line.Trim() == "[HUD tip] Tollbud: " + Balance.Advice[3]);
         }
     }
 }

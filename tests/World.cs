@@ -35,6 +35,17 @@ namespace OddCompany.Tests
             return done();
         }
 
+        /// <summary>What the action printed on the console.</summary>
+        public static string Captured(Action action)
+        {
+            StringWriter console = new StringWriter();
+            TextWriter before = Console.Out;
+            Console.SetOut(console);
+            try { action(); }
+            finally { Console.SetOut(before); }
+            return console.ToString();
+        }
+
         /// <summary>Writes a packet on the wire the way another peer's plug-in does.</summary>
         public static void Send(BinaryWriter wire, Packet packet)
         {
