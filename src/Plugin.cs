@@ -129,6 +129,7 @@ namespace OddCompany
             foreach (Creature creature in Creatures) if (creature != null) Destroy(creature.gameObject);
             Creatures.Clear();
             Sightings.Reset();
+            Grab.Reset();
             hinted.Clear();
             spawned = 0; passengerSpawned = false; nextSpawn = 0f;
         }
