@@ -27,12 +27,7 @@ namespace BepInEx
         public static string ConfigPath => Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
     }
 
-    public sealed class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
-    }
+    public sealed class PluginInfo { public BaseUnityPlugin Instance { get; internal set; } }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -126,7 +121,7 @@ namespace BepInEx.Bootstrap
         {
             if (ManagerObject == null) ManagerObject = new GameObject("BepInEx_Manager");
             BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
-            PluginInfo info = new PluginInfo { Metadata = meta, Location = type.Assembly.Location };
+            PluginInfo info = new PluginInfo();
             PluginInfos[meta.GUID] = info;
             info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
             Debug.Log("[BepInEx] Loaded " + meta.Name + " " + meta.Version);

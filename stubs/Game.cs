@@ -60,13 +60,9 @@ public class DeadBodyInfo : MonoBehaviour
     public Transform detachedHeadObject;
 }
 
-public class Item
-{
-    public string itemName;
-    public GameObject spawnPrefab;
-}
+public class Item { public GameObject spawnPrefab; }
 
-public class GrabbableObject : NetworkBehaviour { public Item itemProperties; }
+public class GrabbableObject : NetworkBehaviour { }
 
 namespace GameNetcodeStuff
 {
@@ -118,7 +114,7 @@ namespace SellBodies
                 body.AddComponent<NetworkObject>();
                 body.AddComponent<GrabbableObject>();
                 body.SetActive(false);
-                BodySpawns["ModdedEnemyPowerLevel" + level] = new Item { itemName = "Modded body " + level, spawnPrefab = body };
+                BodySpawns["ModdedEnemyPowerLevel" + level] = new Item { spawnPrefab = body };
             }
         }
     }

@@ -66,8 +66,6 @@ namespace Unity.Netcode
         long nextClient;
         public static NetworkManager Singleton { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds =>
@@ -79,7 +77,7 @@ namespace Unity.Netcode
         /// <summary>Starts as host; with a port, clients on loopback can join it.</summary>
         public bool StartHost(int port = 0)
         {
-            IsServer = IsClient = true; LocalClientId = ServerClientId;
+            IsServer = true; LocalClientId = ServerClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
             if (port == 0) return true;
             listener = new TcpListener(IPAddress.Loopback, port);
@@ -92,7 +90,6 @@ namespace Unity.Netcode
         {
             TcpClient socket = new TcpClient(address, port) { NoDelay = true };
             LocalClientId = new BinaryReader(socket.GetStream()).ReadUInt64();
-            IsClient = true;
             CustomMessagingManager = new CustomMessagingManager(this);
             Connect(ServerClientId, socket);
             return true;

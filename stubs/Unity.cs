@@ -33,7 +33,6 @@ namespace UnityEngine
         }
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Engine.Objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>().ToArray();
-        public static void DontDestroyOnLoad(Object target) { }
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
@@ -162,7 +161,7 @@ namespace UnityEngine
             get => up == null ? localRotation : up.rotation * localRotation;
             set => localRotation = up == null ? value : Quaternion.Inverse(up.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
         public Vector3 InverseTransformPoint(Vector3 point)

@@ -9,11 +9,7 @@ namespace UnityEngine.AI
 {
     public struct NavMeshHit { public Vector3 position; }
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
-    public sealed class NavMeshPath
-    {
-        public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
-        public Vector3[] corners = new Vector3[0];
-    }
+    public sealed class NavMeshPath { public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid; }
 
     public static class NavMesh
     {
@@ -25,7 +21,6 @@ namespace UnityEngine.AI
         }
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path.corners = new[] { sourcePosition, targetPosition };
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
@@ -87,7 +82,7 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.Networking
 {
-    public class AsyncOperation { public bool isDone; }
+    public class AsyncOperation { }
 
     /// <summary>Reads a local file: the only kind of request src/ makes.</summary>
     public class UnityWebRequest : IDisposable
@@ -102,7 +97,7 @@ namespace UnityEngine.Networking
         {
             try { data = File.ReadAllBytes(path); result = Result.Success; }
             catch (IOException failure) { error = failure.Message; result = Result.ConnectionError; }
-            return new AsyncOperation { isDone = true };
+            return new AsyncOperation();
         }
         public void Dispose() { data = null; }
     }

@@ -41,7 +41,6 @@ namespace UnityEngine
         public int numCapVertices;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public sealed class Mesh : Object
@@ -147,11 +146,6 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples)
         {
             Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }
