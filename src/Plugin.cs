@@ -158,15 +158,22 @@ namespace OddCompany
             NavMeshPath path = new NavMeshPath();
             bool complete = NavMesh.CalculatePath(point, nearest.transform.position, NavMesh.AllAreas, path) && path.status == NavMeshPathStatus.PathComplete;
             if (!Balance.CanSpawn(distance, seen, complete)) return;
-            GameObject body = new GameObject("Odd Company " + Balance.Names[kind]);
-            body.transform.position = point;
-            Creature creature = body.AddComponent<Creature>();
-            creature.Initialize(nextId++, kind, true, outside);
-            Creatures.Add(creature);
+            Creature creature = Create(nextId++, kind, true, outside, point, 0f);
             spawned++;
             if (kind == 5) passengerSpawned = true;
             nextSpawn = Time.time + 8f;
             Debug.Log("[OddCompany] Spawned " + Balance.Names[kind] + " #" + creature.Id + (outside ? " outside" : " inside"));
+        }
+
+        Creature Create(int id, int kind, bool host, bool outside, Vector3 position, float yaw)
+        {
+            GameObject body = new GameObject("Odd Company " + Balance.Names[kind]);
+            body.transform.position = position;
+            body.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            Creature creature = body.AddComponent<Creature>();
+            creature.Initialize(id, kind, host, outside);
+            Creatures.Add(creature);
+            return creature;
         }
 
         void SendSignal()
@@ -290,15 +297,7 @@ namespace OddCompany
             foreach (CreatureState state in states)
             {
                 Creature creature = Find(state.id);
-                if (creature == null)
-                {
-                    GameObject body = new GameObject("Odd Company " + Balance.Names[state.kind]);
-                    body.transform.position = state.position;
-                    body.transform.rotation = Quaternion.Euler(0f, state.yaw, 0f);
-                    creature = body.AddComponent<Creature>();
-                    creature.Initialize(state.id, state.kind, false, state.outside);
-                    Creatures.Add(creature);
-                }
+                if (creature == null) creature = Create(state.id, state.kind, false, state.outside, state.position, state.yaw);
                 creature.Apply(state);
             }
         }
