@@ -107,6 +107,7 @@ namespace OddCompany
             {
                 messaging = manager.CustomMessagingManager;
                 messaging.RegisterNamedMessageHandler(Channel, Receive);
+                received = 0;
             }
             bool round = StartOfRound.Instance.shipHasLanded || StartOfRound.Instance.shipIsLeaving;
             if (active && !round) EndRound();
