@@ -28,6 +28,7 @@ namespace OddCompany.Example
         {
             public int slot, health;
             public Vector3 position;
+            public Quaternion look;
             public bool controlled, dead, inside, inShip, sprint, crouch, landed, leaving;
             public float stamina;
         }
@@ -91,6 +92,13 @@ namespace OddCompany.Example
             Debug.Log("[Game] The ship is taking off.");
         }
 
+        public void Land()
+        {
+            if (!Network.IsServer || Round.shipHasLanded || Round.shipIsLeaving) return;
+            Round.shipHasLanded = true;
+            Debug.Log("[Game] The ship has landed.");
+        }
+
         public void Enter(bool inside)
         {
             Walk = null;
@@ -119,8 +127,10 @@ namespace OddCompany.Example
             {
                 slot = (int)me.actualClientId, health = me.health, position = at, controlled = me.isPlayerControlled, dead = me.isPlayerDead,
                 inside = me.isInsideFactory, inShip = me.isInHangarShipRoom, sprint = me.isSprinting, crouch = me.isCrouching,
-                stamina = me.sprintMeter, landed = Round.shipHasLanded, leaving = Round.shipIsLeaving
+                stamina = me.sprintMeter, look = me.gameplayCamera.transform.rotation, landed = Round.shipHasLanded, leaving = Round.shipIsLeaving
             };
+            if (Network.IsServer)
+                foreach (PlayerControllerB player in Players.Where(p => p != me && !Network.ConnectedClientsIds.Contains(p.actualClientId))) player.isPlayerControlled = false;
             foreach (ulong client in Network.IsServer ? Network.ConnectedClientsIds.Skip(1) : new[] { NetworkManager.ServerClientId })
                 Send(client, state);
             Engine.Frame(deltaTime);
@@ -139,7 +149,7 @@ namespace OddCompany.Example
             PlayerState state = JsonUtility.FromJson<PlayerState>(text);
             if (state.slot < 0 || state.slot >= Players.Length || Players[state.slot] == Local) return;
             PlayerControllerB player = Players[state.slot];
-            player.transform.position = state.position; player.health = state.health; player.sprintMeter = state.stamina;
+            player.transform.position = state.position; player.gameplayCamera.transform.rotation = state.look; player.health = state.health; player.sprintMeter = state.stamina;
             player.isPlayerControlled = state.controlled; player.isPlayerDead = state.dead; player.isInsideFactory = state.inside;
             player.isInHangarShipRoom = state.inShip; player.isSprinting = state.sprint; player.isCrouching = state.crouch;
             if (sender == NetworkManager.ServerClientId && !Network.IsServer) { Round.shipHasLanded = state.landed; Round.shipIsLeaving = state.leaving; }

@@ -78,9 +78,10 @@ namespace OddCompany.Example
                     if (creature != null) ((IHittable)creature).Hit(1, me.gameplayCamera.transform.forward, me, true, 1);
                     break;
                 case "leave": moon.Leave(); break;
+                case "land": moon.Land(); break;
                 case "status": Status(moon, plugin); break;
                 default:
-                    Console.WriteLine("Commands: move X Z | inside | outside | sprint [on|off] | crouch [on|off] | look X Y Z | look ID | tap | hit ID | wait S | leave | status | quit");
+                    Console.WriteLine("Commands: move X Z | inside | outside | sprint [on|off] | crouch [on|off] | look X Y Z | look ID | tap | hit ID | wait S | leave | land | status | quit");
                     break;
             }
         }

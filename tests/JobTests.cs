@@ -70,7 +70,7 @@ namespace OddCompany.Tests
             moon.Leave();
             moon.Run(10.5f);
             Assert.Empty(creatures);
-            moon.Round.shipHasLanded = true;
+            moon.Land();
             moon.Run(1f);
             Assert.Equal(5, Assert.Single(creatures).Kind);
         }

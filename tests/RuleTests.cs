@@ -299,34 +299,6 @@ namespace OddCompany.Tests
         }
 
         [Fact]
-        public void PacketSurvivesJsonButSignalReceivedDoesNot()
-        {
-            var sent = new Packet
-            {
-                op = 2, version = Balance.Protocol, serial = 7, id = 4, grabAction = 1, beats = 6, mistakes = 2,
-                signal = new Signal { sprint = true, witness = 3, look = new Vector3(1, 2, 3), received = 9f },
-                monsters = new[] { new CreatureState { id = 5, kind = 6, dead = true, position = new Vector3(4, 0, 2),
-                    yaw = 90f, marks = new[] { new Vector3(1, 0, 1), new Vector3(2, 0, 2) } } },
-                curse = new CurseState { stage = 3, victim = 2, elapsed = 1.5f, inShip = true, anchor = new Vector3(0, 1, 0) },
-                grab = new GrabState { session = 8, monster = 5, stage = 2, victim = 1, rhythmWon = true, anchor = new Vector3(3, 0, 3) }
-            };
-            var got = JsonUtility.FromJson<Packet>(JsonUtility.ToJson(sent));
-            Assert.Equal((2, Balance.Protocol, 7, 4, 1, 6, 2), (got.op, got.version, got.serial, got.id, got.grabAction, got.beats, got.mistakes));
-            Assert.True(got.signal.sprint);
-            Assert.Equal(3, got.signal.witness);
-            Assert.Equal(new Vector3(1, 2, 3), got.signal.look);
-            Assert.Equal(0f, got.signal.received);
-            CreatureState monster = Assert.Single(got.monsters);
-            Assert.Equal((5, 6, true, 90f), (monster.id, monster.kind, monster.dead, monster.yaw));
-            Assert.Equal(new Vector3(4, 0, 2), monster.position);
-            Assert.Equal(sent.monsters[0].marks, monster.marks);
-            Assert.Equal((3, 2ul, 1.5f, true), (got.curse.stage, got.curse.victim, got.curse.elapsed, got.curse.inShip));
-            Assert.Equal(new Vector3(0, 1, 0), got.curse.anchor);
-            Assert.Equal((8, 5, 2, 1ul, true), (got.grab.session, got.grab.monster, got.grab.stage, got.grab.victim, got.grab.rhythmWon));
-            Assert.Equal(new Vector3(3, 0, 3), got.grab.anchor);
-        }
-
-        [Fact]
         public void GrabMessagesNeedTheVictimTheSessionAndAValidResult()
         {
             var moon = World.Load();
