@@ -138,8 +138,9 @@ namespace OddCompany.Example
 
         void Send(ulong client, PlayerState state)
         {
-            using FastBufferWriter writer = new FastBufferWriter(256, Allocator.Temp);
-            writer.WriteValueSafe(JsonUtility.ToJson(state));
+            string text = JsonUtility.ToJson(state);
+            using FastBufferWriter writer = new FastBufferWriter(text.Length * 2 + 16, Allocator.Temp);
+            writer.WriteValueSafe(text);
             Network.CustomMessagingManager.SendNamedMessage(Share, client, writer);
         }
 
