@@ -118,7 +118,7 @@ public sealed class HeartbeatGrab : MonoBehaviour {
         tap.AddBinding("<Keyboard>/space");
         tap.AddBinding("<Gamepad>/buttonSouth");
         var samples = HorrorAudio.RenderHeartbeat();
-        heartbeat = AudioClip.Create("Blackout heartbeat", samples.Length, 1, 22050, false);
+        heartbeat = AudioClip.Create("Blackout heartbeat", samples.Length, 1, HorrorAudio.Rate, false);
         heartbeat.SetData(samples, 0);
         pulse = gameObject.AddComponent<AudioSource>();
         pulse.playOnAwake = false; pulse.spatialBlend = 0f;
@@ -264,8 +264,8 @@ public sealed class HeartbeatGrab : MonoBehaviour {
         player.disableMoveInput = true;
         if (state.stage != 2 || rules == null || sentResult) return;
         float now = Time.time - localStarted;
-        float beat = 2f + Mathf.Floor((now - 2f) / .85f) * .85f;
-        if (now >= 2f && beat > lastBeat) {
+        float beat = HeartbeatRules.Lead + Mathf.Floor((now - HeartbeatRules.Lead) / HeartbeatRules.Interval) * HeartbeatRules.Interval;
+        if (now >= HeartbeatRules.Lead && beat > lastBeat) {
             lastBeat = beat; pulse.volume = plugin.WarningVolume * .65f;
             if (player.movementAudio != null)
                 pulse.outputAudioMixerGroup = player.movementAudio.outputAudioMixerGroup;
@@ -301,7 +301,7 @@ public sealed class HeartbeatGrab : MonoBehaviour {
         GUI.color = new Color(.2f, .23f, .25f);
         GUI.DrawTexture(new Rect(x + 24, y + 78, barW, 12), Texture2D.whiteTexture);
         GUI.color = new Color(.25f, .8f, .6f);
-        GUI.DrawTexture(new Rect(barX - barW * .18f, y + 74, barW * .36f, 20), Texture2D.whiteTexture);
+        GUI.DrawTexture(new Rect(barX - barW * HeartbeatRules.Window, y + 74, barW * HeartbeatRules.Window * 2, 20), Texture2D.whiteTexture);
         float marker = barX + Mathf.Clamp(now - rules.NextBeat, -.5f, .5f) * barW;
         GUI.color = Color.white;
         GUI.DrawTexture(new Rect(marker - 3, y + 69, 6, 30), Texture2D.whiteTexture);

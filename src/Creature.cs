@@ -217,7 +217,7 @@ namespace OddCompany
             if (phase == 1)
             {
                 Mood = 2; Stop(); Face(aim);
-                charge = 1f - Mathf.Clamp01((deadline - Time.time) / 0.8f);
+                charge = 1f - Mathf.Clamp01((deadline - Time.time) / Balance.PliggaWindup);
                 if (Time.time < deadline) return;
                 phase = 2; Mood = 3; deadline = Time.time + 1f; charge = 0f;
                 swept.Clear(); Cue(2);
@@ -246,7 +246,7 @@ namespace OddCompany
             if (Distance(target) < 9f && Time.time >= cooldown)
             {
                 aim = target.transform.position; phase = 1; Mood = 2;
-                deadline = Time.time + 0.8f; Stop(); Face(aim); Cue(1);
+                deadline = Time.time + Balance.PliggaWindup; Stop(); Face(aim); Cue(1);
             }
             else if (Distance(target) > 3f) Move(target.transform.position, 2.8f);
             else Stop();
@@ -414,7 +414,7 @@ namespace OddCompany
             if (Time.time < cooldown) { phase = 0; Mood = 0; Stop(); return; }
             if (phase == 2)
             {
-                Mood = 3; Move(aim, 11f);
+                Mood = 3; Move(aim, Balance.BlackoutLungeSpeed);
                 foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
                 {
                     if (!EligibleFor(player)) continue;
@@ -446,25 +446,25 @@ namespace OddCompany
             }
             if (!visible)
             {
-                phase = 0; charge = 0f; Mood = 1; Move(blackoutLastSeen, 5.2f);
+                phase = 0; charge = 0f; Mood = 1; Move(blackoutLastSeen, Balance.BlackoutChaseSpeed);
                 return;
             }
             if (phase == 1)
             {
                 Mood = 2; Stop();
-                charge = 1f - Mathf.Clamp01((deadline - Time.time) / 0.6f);
+                charge = 1f - Mathf.Clamp01((deadline - Time.time) / Balance.BlackoutWindup);
                 if (charge < 0.5f) { aim = target.transform.position; Face(aim); }
                 if (Time.time < deadline) return;
                 Vector3 d = aim - transform.position; d.y = 0f;
                 aim = transform.position + d.normalized * Mathf.Min(9f, d.magnitude + 3.5f);
-                phase = 2; Mood = 3; deadline = Time.time + 0.85f;
+                phase = 2; Mood = 3; deadline = Time.time + Balance.BlackoutLungeTime;
                 Cue(2); return;
             }
-            Mood = 1; Move(target.transform.position, 5.2f);
+            Mood = 1; Move(target.transform.position, Balance.BlackoutChaseSpeed);
             if (Distance(target) > 5f) return;
             aim = target.transform.position;
             phase = 1; Mood = 2; charge = 0f;
-            deadline = Time.time + 0.6f; Stop(); Face(aim); Cue(1);
+            deadline = Time.time + Balance.BlackoutWindup; Stop(); Face(aim); Cue(1);
         }
 
         public void ReleasedGrab()
@@ -489,7 +489,7 @@ namespace OddCompany
                 look = looking ? look + 0.2f : 0f;
                 gaze[player.actualClientId] = look;
                 if (looking) { Face(player.transform.position); Mood = 1; }
-                if (look >= 0.6f && Plugin.Instance.Curse.Mark(player, Id))
+                if (look >= CurseRules.GazeSeconds && Plugin.Instance.Curse.Mark(player, Id))
                 { Mood = 2; Cue(1); return; }
             }
         }

@@ -108,8 +108,8 @@ public static class HorrorAudio
         for (int i = 0; i < data.Length; i++)
         {
             double t = i / (double)Rate;
-            double first = Math.Sin(339.29200658769764 * t) * Math.Exp(-t * 26);
-            double second = t < .13 ? 0 : Math.Sin(270.1769682087222 * (t - .13)) * Math.Exp(-(t - .13) * 30) * .65;
+            double first = S(54, t) * Math.Exp(-t * 26);
+            double second = t < .13 ? 0 : S(43, t - .13) * Math.Exp(-(t - .13) * 30) * .65;
             double fade = Math.Max(0, Math.Min(1, Math.Min(t / .008, (.5 - t) / .04)));
             data[i] = (float)((first + second) * .32 * fade);
         }
@@ -317,7 +317,7 @@ public sealed class PassengerCurse : MonoBehaviour
             performer.transform.rotation = rotation;
             performerVisual.ExecutionPose(time, center + Vector3.up * 1.6f);
         }
-        if (!victim.isPlayerDead && time < 2.4f)
+        if (!victim.isPlayerDead && time < CurseRules.SnapSeconds)
         {
             victim.transform.position = center;
             if (local == victim) Hold(victim);
@@ -330,7 +330,7 @@ public sealed class PassengerCurse : MonoBehaviour
                 heldHead.localRotation = headRest * Quaternion.Euler(0, amount * 65, amount * 25);
             }
         }
-        if (time >= 2.4f && !snapPlayed)
+        if (time >= CurseRules.SnapSeconds && !snapPlayed)
         {
             snapPlayed = true;
             Release();

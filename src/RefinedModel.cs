@@ -271,7 +271,7 @@ namespace OddCompany
         {
             if (kind != 5) return;
             float reach = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age / 1.5f));
-            float squeeze = Mathf.Clamp01((age - 2.4f) / .18f);
+            float squeeze = Mathf.Clamp01((age - CurseRules.SnapSeconds) / .18f);
             Rotate("head", -reach * 14f, squeeze * 22f, -11f + reach * 17f);
             for (int side = 0; side < 2; side++)
             {

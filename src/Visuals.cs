@@ -455,7 +455,7 @@ namespace OddCompany
             if (kind != 5) return;
             if (refined != null) refined.Execution(age, victimHead);
             float reveal = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age / 1.5f));
-            float clamp = Mathf.Clamp01((age - 2.4f) / .18f);
+            float clamp = Mathf.Clamp01((age - CurseRules.SnapSeconds) / .18f);
             head.localRotation = headRest * Quaternion.Euler(-reveal * 14f, clamp * 22f, reveal * 17f);
             for (int index = 0; index < limbs.Count; index++)
             {
