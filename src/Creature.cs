@@ -334,11 +334,9 @@ namespace OddCompany
                 if (!EligibleFor(player)) continue;
                 if (Distance(player) > 9f || !Sees(player)) continue;
                 ulong id = player.actualClientId;
-                Vector3 before;
-                bool hadBefore = lastPosition.TryGetValue(id, out before);
+                bool hadBefore = lastPosition.TryGetValue(id, out Vector3 before);
                 lastPosition[id] = player.transform.position;
-                float pass;
-                if (passes.TryGetValue(id, out pass) && Time.time < pass) continue;
+                if (passes.TryGetValue(id, out float pass) && Time.time < pass) continue;
                 held = false;
                 stillness.TryGetValue(id, out float count);
                 count = hadBefore && Vector3.Distance(before, player.transform.position) < 0.12f

@@ -93,9 +93,9 @@ public static class HorrorAudio
                     case 6: b = attack * (.32 * hiss + .32 * S(38, t, 9 * S(21, t))) + .16 * smooth * Math.Exp(-t * 3); break;
                 }
             }
-            double envelope = 1, open = t / 0.025, close = duration - t;
+            double open = t / 0.025, close = duration - t;
             double reveal = role == 0 || role == 3 ? .35 : .1;
-            double fade = Math.Min(envelope, Math.Min(open, close / reveal));
+            double fade = Math.Min(1, Math.Min(open, close / reveal));
             data[i] = (float)(Math.Tanh(b * 1.4) * .65 * Math.Max(0, fade));
         }
         data[0] = data[^1] = 0;
@@ -384,8 +384,7 @@ public sealed class PassengerCurse : MonoBehaviour
         if (!fx)
         {
             fx = true;
-            Light[] found = FindObjectsOfType<Light>();
-            foreach (Light value in found)
+            foreach (Light value in FindObjectsOfType<Light>())
                 if (value != null && value.enabled && Vector3.Distance(value.transform.position, player.transform.position) < 24f)
                     lights.Add(new LightLease(value));
         }
