@@ -94,8 +94,8 @@ public static class HorrorAudio
                 }
             }
             double open = t / 0.025, close = duration - t;
-            double reveal = role == 0 || role == 3 ? .35 : .1;
-            double fade = Math.Min(1, Math.Min(open, close / reveal));
+            double release = role == 0 || role == 3 ? .35 : .1;
+            double fade = Math.Min(1, Math.Min(open, close / release));
             data[i] = (float)(Math.Tanh(b * 1.4) * .65 * Math.Max(0, fade));
         }
         data[0] = data[^1] = 0;

@@ -35,9 +35,9 @@ namespace OddCompany
                 foreach (var texture in Textures) Object.Destroy(texture);
             }
         }
-        RefinedModel(Transform parent, int index, Asset data)
+        RefinedModel(Transform parent, int creatureKind, Asset data)
         {
-            kind = index;
+            kind = creatureKind;
             asset = data;
             model = new GameObject("Blender refined model").transform;
             model.SetParent(parent, false);

@@ -380,8 +380,8 @@ namespace OddCompany
                 Transform tibia = Bone("Needle leg", knee, new Vector3(Mathf.Cos(angle) * .94f, .03f, Mathf.Sin(angle) * .94f), .035f, main);
                 limbs.Add(tibia);
             }
-            for (int vein = 0; vein < 12; vein++)
-                Shape("Wound wire", PrimitiveType.Cylinder, new Vector3(0, .48f + vein * .052f, 0), new Vector3(.6f, .012f, .6f), dark);
+            for (int wire = 0; wire < 12; wire++)
+                Shape("Wound wire", PrimitiveType.Cylinder, new Vector3(0, .48f + wire * .052f, 0), new Vector3(.6f, .012f, .6f), dark);
             Shape("Thread eye", PrimitiveType.Sphere, new Vector3(0, .9f, .33f), new Vector3(.22f, .045f, .055f), bright);
         }
 
